@@ -166,6 +166,7 @@ namespace System.Web.UI.WebControls
         protected override void OnRowDeleting(GridViewDeleteEventArgs e)
         {
             e.Cancel = isBoundUsingTitleList;
+            if (isBoundUsingTitleList) { this.RowDeleting += delegate { }; } /* Mono の GridView は、ハンドラが無いと e.Cancel でも例外を出します */
             base.OnRowDeleting(e);
             if (!ActionCancel && isBoundUsingTitleList)
             {
@@ -178,6 +179,7 @@ namespace System.Web.UI.WebControls
         protected override void OnRowEditing(GridViewEditEventArgs e)
         {
             e.Cancel = isBoundUsingTitleList;
+            if (isBoundUsingTitleList) { this.RowEditing += delegate { }; } /* Mono の GridView は、ハンドラが無いと e.Cancel でも例外を出します */
             base.OnRowEditing(e);
             if (!ActionCancel && isBoundUsingTitleList)
             {
@@ -191,6 +193,7 @@ namespace System.Web.UI.WebControls
         protected override void OnRowCancelingEdit(GridViewCancelEditEventArgs e)
         {
             e.Cancel = isBoundUsingTitleList;
+            if (isBoundUsingTitleList) { this.RowCancelingEdit += delegate { }; } /* Mono の GridView は、ハンドラが無いと e.Cancel でも例外を出します */
             base.OnRowCancelingEdit(e);
             if (InsertState && isBoundUsingTitleList)
             {
@@ -209,6 +212,7 @@ namespace System.Web.UI.WebControls
         protected override void OnRowUpdating(GridViewUpdateEventArgs e)
         {
             e.Cancel = isBoundUsingTitleList;
+            if (isBoundUsingTitleList) { this.RowUpdating += delegate { }; } /* Mono の GridView は、ハンドラが無いと e.Cancel でも例外を出します */
             base.OnRowUpdating(e);
             if (!ActionCancel && isBoundUsingTitleList)
             {
