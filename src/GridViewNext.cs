@@ -311,7 +311,7 @@ namespace System.Web.UI.WebControls
                 if (Column.Visible)
                 {
                     OrderedDictionary TempRowData = new OrderedDictionary();
-                    Column.ExtractValuesFromCell(TempRowData, (DataControlFieldCell)Row.Cells[Columns.IndexOf(Column)], Row.RowState, true);
+                    Column.ExtractValuesFromCell(TempRowData, (DataControlFieldCell)Row.Cells[Columns.IndexOf(Column)], Row.RowState, false); /* 編集中のセルだけを読みます */
                     foreach (DictionaryEntry Entry in TempRowData)
                     {
                         RowData[Entry.Key] = Entry.Value;
