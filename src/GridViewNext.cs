@@ -185,6 +185,7 @@ namespace System.Web.UI.WebControls
             {
                 ExtractRows_Renew();
                 this.EditIndex = e.NewEditIndex;
+                this.InsertState = false; /* 挿入した行の編集は、ここで終わります */
                 DataBind();
             }
             this.ActionCancel = false;
@@ -202,8 +203,7 @@ namespace System.Web.UI.WebControls
             }
             if (!ActionCancel && isBoundUsingTitleList)
             {
-                ExtractRows_Renew();
-                this.EditIndex = -1;
+                this.EditIndex = -1; /* 入力された値は破棄します */
                 DataBind();
             }
             this.ActionCancel = false;
