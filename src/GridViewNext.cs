@@ -225,8 +225,8 @@ namespace System.Web.UI.WebControls
         }
         #endregion
 
-        #region  射撃の中止
-        private bool ActionCancel = false; /* EventStop 用の性質 */
+        #region  イベントの中止
+        private bool ActionCancel = false; /* StopRenewAction 用のフラグ */
         #endregion
 
         #region DataSourceNextID プロパティ
