@@ -289,12 +289,12 @@ namespace System.Web.UI.WebControls
                 {
                     if (DataSourceNextID != "")
                     {
-                        Control Me = DataBoundControlHelperFindControl(this, DataSourceNextID);
-                        if (Me != null)
+                        Control SourceControl = DataBoundControlHelperFindControl(this, DataSourceNextID);
+                        if (SourceControl != null)
                         {
-                            if (Me is IDataSource)
+                            if (SourceControl is IDataSource)
                             {
-                                IDataSource ids = (IDataSource)Me;
+                                IDataSource ids = (IDataSource)SourceControl;
                                 ids.GetView(this.DataMember).Select(DataSourceSelectArguments.Empty, PerformNextDataBinding);
                             }
                         }
@@ -310,9 +310,9 @@ namespace System.Web.UI.WebControls
             {
                 if (Column.Visible)
                 {
-                    OrderedDictionary TempRowData = new OrderedDictionary();
-                    Column.ExtractValuesFromCell(TempRowData, (DataControlFieldCell)Row.Cells[Columns.IndexOf(Column)], Row.RowState, false); /* 編集中のセルだけを読みます */
-                    foreach (DictionaryEntry Entry in TempRowData)
+                    OrderedDictionary CellValues = new OrderedDictionary();
+                    Column.ExtractValuesFromCell(CellValues, (DataControlFieldCell)Row.Cells[Columns.IndexOf(Column)], Row.RowState, false); /* 編集中のセルだけを読みます */
+                    foreach (DictionaryEntry Entry in CellValues)
                     {
                         RowData[Entry.Key] = Entry.Value;
                     }
@@ -430,19 +430,19 @@ namespace System.Web.UI.WebControls
             }
             get
             {
-                string tmp = "";
+                string Titles = "";
                 if (TitleList.Count > 0)
                 {
                     for (int i = 0; i < this.TitleList.Count; i++)
                     {
-                        tmp += this.TitleList[i].Trim();
+                        Titles += this.TitleList[i].Trim();
                         if (i < this.TitleList.Count - 1)
                         {
-                            tmp += ",";
+                            Titles += ",";
                         }
                     }
                 }
-                return (tmp);
+                return (Titles);
             }
         }
     }
