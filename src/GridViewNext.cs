@@ -247,7 +247,7 @@ namespace System.Web.UI.WebControls
             */
             for (int index = 0; index < Table.Rows.Count; index++)
             {
-                OrderedDictionary RowData = ExtractRowValues(Columns, Rows[index]); /* UI From : Convert Row to VauleSet */
+                OrderedDictionary RowData = ExtractRowValues(Columns, Rows[index]); /* UI From : Convert Row to ValueSet */
                 foreach (String Title in TitleList)
                 {
                     if (RowData[Title] != null)
