@@ -7,10 +7,10 @@ using Xunit;
 namespace GridViewNext.Tests
 {
     /// <summary>
-    /// One test for each job in JOBS.md, through the example site served by fastcgi-mono-server4 behind nginx
-    /// (tests/run.sh starts it), then the branches the jobs rest on.
+    /// One test for each thing GridViewNext offers a page, through the example site served by
+    /// fastcgi-mono-server4 behind nginx (tests/run.sh starts it), then the branches they rest on.
     /// </summary>
-    public class JobsTests
+    public class GridViewNextTests
     {
         private static (string, string)[] Typed(Browser browser, string grid, params string[] values)
         {
